@@ -12,6 +12,96 @@ using SharpCompress.Readers;
 
 namespace VelroMex.Engine
 {
+    // 압축 파일 하나: 형식마다 다른 클래스가 항목을 읽고 푼다
+    internal abstract class Arc : IDisposable
+    {
+        public string FilePath;                              // 연 파일(나눈 묶음이면 고른 조각)
+        public string Format;
+        public List<string> Parts = new List<string>();      // 묶음의 모든 조각, 첫 조각부터
+        public List<ArcEntry> Entries = new List<ArcEntry>();
+        public string NameFix;                               // 이름을 풀어 낸 글자표(CP949·UTF-8), 없으면 null
+
+        public abstract void ExtractEach(Func<ArcEntry, bool> want, Action<ArcEntry, Stream> write, CancellationToken ct);
+        public abstract Stream OpenEntry(ArcEntry a);
+        public abstract void Dispose();
+
+        // 형식에 맞는 클래스로 연다. 나눈 묶음은 첫 조각부터 읽는다.
+        public static Arc Open(string path, string password, NameMode mode, OpenWatch watch)
+        {
+            string first = SplitParts.FirstPart(path);
+            string low = first.ToLowerInvariant();
+            if (low.EndsWith(".alz")) return new AlzArc(first, path, password, mode, watch);
+            foreach (string ext in new[] { ".tar.gz", ".tgz", ".tar.bz2", ".tbz", ".tbz2", ".tar.xz", ".txz" })
+                if (low.EndsWith(ext)) return new StreamArc(first, path, mode, watch);
+            if (low.EndsWith(".bz2") || low.EndsWith(".xz")) return new SingleArc(first, path);
+            try { return new SharpArc(first, path, password, mode, watch); }
+            catch (InvalidDataException) when (!string.IsNullOrEmpty(password))
+            {
+                // 틀린 AES 암호로는 SharpCompress가 ZIP을 알아보지 못한다 — 암호 없이 열어 두고 풀 때 다시 묻는다
+                return new SharpArc(first, path, null, mode, watch);
+            }
+        }
+
+        // 목록에 없는 상위 폴더를 폴더 항목으로 채운다 — 폴더째 고를 수 있게
+        protected void FinishEntries()
+        {
+            var seen = new HashSet<string>(Entries.Select(e => e.Path), StringComparer.OrdinalIgnoreCase);
+            var list = new List<ArcEntry>(Entries.Count);
+            foreach (var e in Entries)
+            {
+                for (int i = e.Path.IndexOf('/'); i > 0; i = e.Path.IndexOf('/', i + 1))
+                {
+                    string dir = e.Path.Substring(0, i);
+                    if (seen.Add(dir)) list.Add(new ArcEntry { Path = dir, IsDir = true });
+                }
+                list.Add(e);
+            }
+            Entries = list;
+        }
+
+        // 암호가 없거나 틀려서 난 오류인가 (안쪽 예외까지 본다)
+        protected static bool IsPasswordError(Exception ex)
+        {
+            for (Exception e = ex; e != null; e = e.InnerException)
+            {
+                // SharpCompress: CryptographicException("… no password specified", "The password did not match" …),
+                // AES ZIP의 InvalidFormatException("bad password")
+                if (e is PasswordException || e is CryptographicException) return true;
+                if ((e.Message ?? "").IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            }
+            return false;
+        }
+    }
+
+    internal sealed class ArcEntry
+    {
+        public string Path;                                  // / 로 나눈 경로, 폴더는 끝 / 없이
+        public bool IsDir;
+        public long Size;
+        public long CompSize;
+        public DateTime? Time;
+        public bool Encrypted;
+    }
+
+    // 암호가 필요하거나(Wrong = false) 틀렸다(Wrong = true)
+    internal sealed class PasswordException : Exception
+    {
+        public readonly bool Wrong;
+        public PasswordException(bool wrong)
+            : base(wrong ? "암호가 틀렸습니다." : "암호가 필요합니다.")
+        {
+            Wrong = wrong;
+        }
+    }
+
+    // 여는 동안 항목마다 불러 취소를 알아챈다
+    internal sealed class OpenWatch
+    {
+        private readonly CancellationToken ct;
+        public OpenWatch(CancellationToken ct) { this.ct = ct; }
+        public void Tick() { ct.ThrowIfCancellationRequested(); }
+    }
+
     internal sealed class SharpArc : Arc
     {
         private readonly Dictionary<IArchiveEntry, ArcEntry> map = new Dictionary<IArchiveEntry, ArcEntry>();
@@ -283,7 +373,6 @@ namespace VelroMex.Engine
                 }
             }
             catch { vol.Dispose(); throw; }
-            NameFix = null;
             FinishEntries();
         }
 
@@ -556,6 +645,11 @@ namespace VelroMex.Engine
             return dot > 0 ? name.Substring(0, dot) : name;
         }
     }
+
+    internal enum ZipLevel { Fast, Normal, Small }
+
+    // 0이 AES-256 (Compressor.Run이 Method == 0을 본다)
+    internal enum PwMethod { Aes256 = 0, ZipCrypto = 1 }
 
     /// <summary>압축 작업(공용 엔진) 입력.</summary>
     internal sealed class CompressJob

@@ -6,6 +6,11 @@ using VelroMex.Engine;
 
 namespace VelroMex.Engine
 {
+    // Auto: 맨 위 이름이 하나면 그 자리에, 여럿이면 새 폴더에 (PlanDir)
+    internal enum DestMode { Auto, Here, Sub, Fixed }
+
+    internal enum OverwriteMode { Ask, Skip, Overwrite, Rename }
+
     /// <summary>
     /// Mode defaults to Skip. ForAll makes Mode the policy for every later conflict in the run, and
     /// Cancel stops the whole extraction.

@@ -3,6 +3,11 @@ using System.Text;
 
 namespace VelroMex.Engine
 {
+    internal enum NameMode { Auto, Utf8, Cp949 }
+
+    // 이름이 어떻게 풀렸나
+    internal enum NameKind { Ascii, Unicode, Utf8NoFlag, Cp949 }
+
     // 압축 항목의 이름: 글자표 풀기와 윈도우에서 쓸 수 있는 경로로 다듬기
     internal static class Names
     {
