@@ -420,11 +420,13 @@ namespace VelroMex.Engine
                     return s;
                 }
             };
-            opt = new ReaderOptions { ArchiveEncoding = enc, LookForHeader = false };
+            opt = new ReaderOptions { ArchiveEncoding = enc, LookForHeader = false, LeaveStreamOpen = true };
             try
             {
                 using (var fs = new FileStream(first, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
-                using (var reader = ReaderFactory.OpenReader(fs, opt))
+                using (var unpacked = Unpack(first, fs))
+                {
+                using (var reader = ReaderFactory.OpenReader(unpacked, opt))
                     while (reader.MoveToNextEntry())
                     {
                         watch?.Tick();
@@ -435,6 +437,9 @@ namespace VelroMex.Engine
                         byKey[p.ToLowerInvariant()] = a;
                         Entries.Add(a);
                     }
+                    // 잘린 파일에서는 목록이 말없이 짧아진다 — 압축 층을 끝까지 풀어 잘림을 드러낸다(gzip 끝 검사는 닫을 때)
+                    unpacked.CopyTo(Stream.Null);
+                }
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex) { throw new InvalidDataException("압축 파일을 열 수 없습니다. 지원하지 않는 형식이거나 손상되었습니다.", ex); }
@@ -447,6 +452,16 @@ namespace VelroMex.Engine
                    : low.EndsWith(".xz") || low.EndsWith(".txz") ? "TAR.XZ" : "TAR.GZ";
             if (worst == NameKind.Cp949) NameFix = "CP949";
             FinishEntries();
+        }
+
+        // 압축 층만 푸는 스트림: bzip2, xz, 나머지는 gzip
+        private static Stream Unpack(string path, Stream fs)
+        {
+            string low = path.ToLowerInvariant();
+            if (low.EndsWith(".bz2") || low.EndsWith(".tbz") || low.EndsWith(".tbz2"))
+                return SharpCompress.Compressors.BZip2.BZip2Stream.Create(fs, SharpCompress.Compressors.CompressionMode.Decompress, true, true);
+            if (low.EndsWith(".xz") || low.EndsWith(".txz")) return new SharpCompress.Compressors.Xz.XZStream(fs);
+            return new SharpCompress.Compressors.Deflate.GZipStream(fs, SharpCompress.Compressors.CompressionMode.Decompress);
         }
 
         public override void ExtractEach(Func<ArcEntry, bool> want, Action<ArcEntry, Stream> write, CancellationToken ct)

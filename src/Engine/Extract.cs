@@ -245,6 +245,7 @@ namespace VelroMex.Engine
                     string tmp = target + ".izpart";
                     try
                     {
+                        long got = 0;
                         using (var outFs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
                         {
                             var buf = new byte[1 << 16];
@@ -254,8 +255,12 @@ namespace VelroMex.Engine
                                 job.Cancel.ThrowIfCancellationRequested();
                                 outFs.Write(buf, 0, k);
                                 p.DoneBytes += k;
+                                got += k;
                             }
                         }
+                        // 잘린 압축 파일은 라이브러리가 말없이 덜 내줄 수 있다. GZ의 크기는 2^32로 나눈 나머지다.
+                        if (e.Size > 0 && got != e.Size && (got & 0xFFFFFFFFL) != e.Size)
+                            throw new InvalidDataException("압축 파일이 손상되었습니다.");
                         // File.Move won't overwrite, so the existing file is removed only after
                         // the new copy is complete.
                         if (File.Exists(target)) File.Delete(target);
@@ -335,6 +340,8 @@ namespace VelroMex.Engine
             // text becomes the damaged-archive message.
             if (ex is InvalidDataException) return ex.Message.StartsWith("압축") ? ex.Message : "압축 파일이 손상되었습니다.";
             if (ex is NotSupportedException) return "이 압축 방식은 풀 수 없습니다.";
+            // SharpCompress가 손상되거나 잘린 데이터에서 던지는 예외
+            if (ex is SharpCompress.Common.SharpCompressException || ex is EndOfStreamException) return "압축 파일이 손상되었습니다.";
             return ex.Message;
         }
     }
