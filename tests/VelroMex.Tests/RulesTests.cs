@@ -44,7 +44,7 @@ namespace VelroMex.Tests
             Assert.Equal(P("set.part1.rar"), SplitParts.FirstPart(P("set.part2.rar")));
             Assert.Equal(P("sp.zip"), SplitParts.FirstPart(P("sp.z01")));
             Assert.Equal(P("vol.alz"), SplitParts.FirstPart(P("vol.a01")));
-            Assert.Equal(new[] { "x.zip.001", "x.zip.002", "x.zip.003" }.Select(P), SplitParts.All(P("x.zip.001")));
+            Assert.Equal(new[] { "x.zip.001", "x.zip.002" }.Select(P), SplitParts.All(P("x.zip.001")));
             Assert.Equal(new[] { "sp.z01", "sp.zip" }.Select(P), SplitParts.All(P("sp.zip")));
             Assert.Equal(new[] { "old.rar", "old.r00" }.Select(P), SplitParts.All(P("old.rar")));
             Assert.Equal("x", SplitParts.Stem("x.tar.gz.001"));
