@@ -323,6 +323,14 @@ namespace VelroMex.Engine
         /// </summary>
         public override Stream OpenEntry(ArcEntry a)
         {
+            // SharpCompress가 AES 인증에서 실패하는 ZIP 항목도 ExtractEach는 스트림으로 다시 읽어 낸다
+            if (arc.Type == ArchiveType.Zip && a.Encrypted)
+            {
+                var ms = new MemoryStream();
+                ExtractEach(x => x == a, (x, s) => s.CopyTo(ms), CancellationToken.None);
+                ms.Position = 0;
+                return ms;
+            }
             foreach (var kv in map)
                 if (kv.Value == a)
                     try { return kv.Key.OpenEntryStream(); }

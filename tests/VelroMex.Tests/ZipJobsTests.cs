@@ -115,7 +115,8 @@ namespace VelroMex.Tests
         [Fact]
         public void ViewOpensOneEntry()
         {
-            using (var arc = Arc.Open(MakeZip(Data.Temp()), null, NameMode.Auto, null))
+            // compress가 만든 AES 항목: SharpCompress가 인증에서 실패해도 보기는 된다
+            using (var arc = Arc.Open(MakeZip(Data.Temp(), "1234"), "1234", NameMode.Auto, null))
             using (var s = arc.OpenEntry(arc.Entries.Single(e => e.Path == "docs/b.txt")))
                 Assert.Equal("bravo\n", new StreamReader(s).ReadToEnd());
         }
