@@ -135,8 +135,22 @@ namespace VelroMex.Engine
             catch (ArgumentException) { return null; }
         }
 
+        // 앞으로만 읽는 스트림의 공통 부분
+        private abstract class ReadOnlyStream : Stream
+        {
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return false; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+        }
+
         // 이은 스트림의 한 구간만 읽는다. key가 있으면 ZipCrypto를 풀며 읽는다.
-        private sealed class Window : Stream
+        private sealed class Window : ReadOnlyStream
         {
             private readonly Stream vol;
             private readonly ICryptoTransform key;
@@ -155,20 +169,10 @@ namespace VelroMex.Engine
                 if (key != null && n > 0) key.TransformBlock(buffer, offset, n, buffer, offset);
                 return n;
             }
-
-            public override bool CanRead { get { return true; } }
-            public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return false; } }
-            public override long Length { get { throw new NotSupportedException(); } }
-            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); }
-            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
         }
 
         // 끝까지 읽으면 크기와 CRC-32를 맞춰 본다
-        private sealed class CrcCheck : Stream
+        private sealed class CrcCheck : ReadOnlyStream
         {
             private readonly Stream src;
             private readonly uint crc;
@@ -193,21 +197,11 @@ namespace VelroMex.Engine
                 if (disposing) src.Dispose();
                 base.Dispose(disposing);
             }
-
-            public override bool CanRead { get { return true; } }
-            public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return false; } }
-            public override long Length { get { return size; } }
-            public override long Position { get { return done; } set { throw new NotSupportedException(); } }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); }
-            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
         }
 
         // ALZ의 bzip2: 머리 "BZh9"가 없고, 블록은 "DLZ\1"로 시작해 블록 CRC 없이 origPtr가 오며, "DLZ\2"로 끝난다.
         // 블록 크기는 늘 900k.
-        private sealed class Bzip2 : Stream
+        private sealed class Bzip2 : ReadOnlyStream
         {
             private const int MaxBlock = 900000;
             private readonly Stream src;
@@ -407,16 +401,6 @@ namespace VelroMex.Engine
                 if (disposing) src.Dispose();
                 base.Dispose(disposing);
             }
-
-            public override bool CanRead { get { return true; } }
-            public override bool CanSeek { get { return false; } }
-            public override bool CanWrite { get { return false; } }
-            public override long Length { get { throw new NotSupportedException(); } }
-            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-            public override void SetLength(long value) { throw new NotSupportedException(); }
-            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
         }
     }
 }

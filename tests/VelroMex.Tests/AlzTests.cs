@@ -9,12 +9,6 @@ namespace VelroMex.Tests
     // ALZ: ../shared/fixtures/make-alz.py가 만든 자료, 내용은 그 CRC로 맞춘다
     public class AlzTests
     {
-        private static string[] Crcs(string dir)
-        {
-            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, System.StringComparer.Ordinal)
-                .Select(f => f.Substring(dir.Length + 1).Replace('\\', '/') + " " + Data.Crc(f)).ToArray();
-        }
-
         [Fact]
         public void PlainAlzListsAndExtractsEveryMethod()
         {
@@ -32,7 +26,7 @@ namespace VelroMex.Tests
                 Assert.NotEqual("문서", arc.Entries[0].Path);
             var res = Extractor.Run(new ExtractJob { Archive = alz, Mode = DestMode.Sub });
             Assert.True(res.Ok, string.Join("; ", res.Errors));
-            Assert.Equal(new[] { "a.txt e8dd28f6", "b.txt 3d97b5fb", "문서/안녕.txt 48b33514" }, Crcs(Path.Combine(dir, "plain")));
+            Assert.Equal("a.txt e8dd28f6|b.txt 3d97b5fb|문서/안녕.txt 48b33514", Data.Crcs(Path.Combine(dir, "plain")));
         }
 
         [Fact]
@@ -43,7 +37,7 @@ namespace VelroMex.Tests
             var res = Data.Extract(Path.Combine(Data.Dir, "secret.alz"), dir, asked, "bad", "1234");
             Assert.True(res.Ok, string.Join("; ", res.Errors));
             Assert.Equal(new[] { false, true }, asked);
-            Assert.Equal(new[] { "deflated.txt 061beac3", "stored.txt 10986344" }, Crcs(dir));
+            Assert.Equal("deflated.txt 061beac3|stored.txt 10986344", Data.Crcs(dir));
         }
 
         [Fact]
@@ -54,8 +48,8 @@ namespace VelroMex.Tests
                 Assert.Equal(new[] { "vol.alz", "vol.a00", "vol.a01" }, arc.Parts.Select(Path.GetFileName));
             Assert.True(Data.Extract(Path.Combine(Data.Dir, "vol.a01"), a).Ok);
             Assert.True(Data.Extract(Path.Combine(Data.Dir, "vol.alz"), b).Ok);
-            Assert.Equal(new[] { "big.txt 3a8b554e", "c.txt f75dc935" }, Crcs(a));
-            Assert.Equal(Crcs(a), Crcs(b));
+            Assert.Equal("big.txt 3a8b554e|c.txt f75dc935", Data.Crcs(a));
+            Assert.Equal(Data.Crcs(a), Data.Crcs(b));
         }
 
         [Fact]
@@ -64,7 +58,7 @@ namespace VelroMex.Tests
             string dir = Data.Temp();
             var res = Data.Extract(Path.Combine(Data.Dir, "blocks.alz"), dir);
             Assert.True(res.Ok, string.Join("; ", res.Errors));
-            Assert.Equal(new[] { "blocks.txt c0b941b0" }, Crcs(dir));
+            Assert.Equal("blocks.txt c0b941b0", Data.Crcs(dir));
             Assert.Equal(2000000, new FileInfo(Path.Combine(dir, "blocks.txt")).Length);
         }
 

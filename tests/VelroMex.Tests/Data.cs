@@ -12,12 +12,6 @@ namespace VelroMex.Tests
     {
         public static readonly string Dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Data).Assembly.CodeBase).LocalPath), "data");
 
-        // 7z·tar·zip 자료의 내용
-        public static readonly Dictionary<string, string> Tree = new Dictionary<string, string>
-        {
-            { "a.txt", "alpha file\n" }, { "폴더/b.txt", "bravo\n" }, { "폴더/한글.txt", "한글 내용\n" },
-        };
-
         public static string Temp()
         {
             string d = Path.Combine(Path.GetTempPath(), "vmx-" + Guid.NewGuid().ToString("N"));
@@ -26,10 +20,10 @@ namespace VelroMex.Tests
         }
 
         // 자료를 임시 폴더에 옮겨 놓는다 (풀면 그 옆에 쓰므로)
-        public static string Copy(string dir, params string[] names)
+        public static string Copy(string dir, string name)
         {
-            foreach (var n in names) File.Copy(Path.Combine(Dir, n), Path.Combine(dir, n));
-            return Path.Combine(dir, names[0]);
+            File.Copy(Path.Combine(Dir, name), Path.Combine(dir, name));
+            return Path.Combine(dir, name);
         }
 
         // 고정 폴더로 푼다. AskPassword는 answers를 차례로 답하고, 물을 때의 wrong을 asked에 적는다.
@@ -46,20 +40,15 @@ namespace VelroMex.Tests
             });
         }
 
-        // dir 아래 파일이 expected와 같고 그 밖에는 없다
-        public static void SameFiles(IDictionary<string, string> expected, string dir)
+        // dir 아래 파일마다 "경로 CRC-32", 경로순으로 | 사이에
+        public static string Crcs(string dir)
         {
-            var files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
-                .Select(f => f.Substring(dir.Length + 1).Replace('\\', '/')).OrderBy(f => f, StringComparer.Ordinal);
-            Assert.Equal(expected.Keys.OrderBy(f => f, StringComparer.Ordinal), files);
-            foreach (var kv in expected) Assert.Equal(kv.Value, File.ReadAllText(Path.Combine(dir, kv.Key)));
-        }
-
-        public static string Crc(string file)
-        {
-            var c = new ICSharpCode.SharpZipLib.Checksum.Crc32();
-            c.Update(File.ReadAllBytes(file));
-            return c.Value.ToString("x8");
+            return string.Join("|", Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f =>
+            {
+                var c = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+                c.Update(File.ReadAllBytes(f));
+                return f.Substring(dir.Length + 1).Replace('\\', '/') + " " + c.Value.ToString("x8");
+            }).OrderBy(s => s, StringComparer.Ordinal));
         }
     }
 }

@@ -41,12 +41,6 @@ namespace VelroMex.Tests
             }
         }
 
-        private static string Crcs(string dir)
-        {
-            return string.Join("|", Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
-                .Select(f => f.Substring(dir.Length + 1).Replace('\\', '/') + " " + Data.Crc(f)).OrderBy(s => s, System.StringComparer.Ordinal));
-        }
-
         [Theory]
         [InlineData("x.7z", Tree)]
         [InlineData("x.rar", "b.txt e0120b8d|docs/a.txt 74579bd8")]
@@ -68,7 +62,7 @@ namespace VelroMex.Tests
             string dir = Data.Temp();
             var res = Data.Extract(Path.Combine(Data.Dir, file), dir);
             Assert.True(res.Ok, string.Join("; ", res.Errors));
-            Assert.Equal(crcs, Crcs(dir));
+            Assert.Equal(crcs, Data.Crcs(dir));
         }
 
         [Fact]
@@ -86,7 +80,7 @@ namespace VelroMex.Tests
                 var res = Data.Extract(file, dir, asked, "bad", "1234");
                 Assert.True(res.Ok, string.Join("; ", res.Errors));
                 Assert.Equal(new[] { false, true }, asked);
-                Assert.Equal(Tree, Crcs(dir));
+                Assert.Equal(Tree, Data.Crcs(dir));
             }
         }
 

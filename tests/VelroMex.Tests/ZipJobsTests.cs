@@ -134,7 +134,7 @@ namespace VelroMex.Tests
             var res = Data.Extract(zip, Path.Combine(dir, "out"), asked, "bad", "1234");
             Assert.True(res.Ok, string.Join("; ", res.Errors));
             Assert.Equal(new[] { false, true }, asked);
-            Data.SameFiles(Made, Path.Combine(dir, "out"));
+            Assert.Equal("a.txt 9f606eec|docs/b.txt a6baa6af", Data.Crcs(Path.Combine(dir, "out")));
         }
     }
 }
