@@ -91,6 +91,7 @@ namespace VelroMex.Tests
         [InlineData("x.tar.xz", 134)]
         [InlineData("stored.gz", 33)]
         [InlineData("x.txt.bz2", 25)]
+        [InlineData("x.txt.bz2", 2)]
         [InlineData("x.txt.xz", 34)]
         public void ArchiveCutShortEndsInAnError(string file, int keep)
         {
