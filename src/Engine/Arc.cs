@@ -434,17 +434,17 @@ namespace VelroMex.Engine
                 using (var fs = new FileStream(first, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
                 using (var unpacked = Unpack(first, fs))
                 {
-                using (var reader = ReaderFactory.OpenReader(unpacked, opt))
-                    while (reader.MoveToNextEntry())
-                    {
-                        watch?.Tick();
-                        var e = reader.Entry;
-                        string p = Names.Normalize(e.Key ?? "");
-                        if (p.Length == 0 || byKey.ContainsKey(p.ToLowerInvariant())) continue;
-                        var a = new ArcEntry { Path = p, IsDir = e.IsDirectory, Size = e.Size, CompSize = e.CompressedSize, Time = e.LastModifiedTime };
-                        byKey[p.ToLowerInvariant()] = a;
-                        Entries.Add(a);
-                    }
+                    using (var reader = ReaderFactory.OpenReader(unpacked, opt))
+                        while (reader.MoveToNextEntry())
+                        {
+                            watch?.Tick();
+                            var e = reader.Entry;
+                            string p = Names.Normalize(e.Key ?? "");
+                            if (p.Length == 0 || byKey.ContainsKey(p.ToLowerInvariant())) continue;
+                            var a = new ArcEntry { Path = p, IsDir = e.IsDirectory, Size = e.Size, CompSize = e.CompressedSize, Time = e.LastModifiedTime };
+                            byKey[p.ToLowerInvariant()] = a;
+                            Entries.Add(a);
+                        }
                     // 잘린 파일에서는 목록이 말없이 짧아진다 — 압축 층을 끝까지 풀어 잘림을 드러낸다(gzip 끝 검사는 닫을 때)
                     unpacked.CopyTo(Stream.Null);
                 }
