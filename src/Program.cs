@@ -57,10 +57,13 @@ namespace VelroMex
                         return Help();
                 }
             }
-            catch (ArgumentException) { return Help(); }
+            catch (UsageError) { return Help(); }
             catch (OperationCanceledException) { Console.Error.WriteLine("취소했습니다."); return 1; }
             catch (Exception ex) { Console.Error.WriteLine(Extractor.Friendly(ex)); return 1; }
         }
+
+        // 선택지에 없는 값
+        private sealed class UsageError : Exception { }
 
         private static int Help()
         {
@@ -79,7 +82,7 @@ namespace VelroMex
             string v;
             if (!opt.TryGetValue(key, out v)) v = def;
             int i = Array.IndexOf(words, v);
-            if (i < 0) throw new ArgumentException(key);
+            if (i < 0) throw new UsageError();
             return values[i];
         }
 
