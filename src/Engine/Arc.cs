@@ -323,8 +323,9 @@ namespace VelroMex.Engine
         /// </summary>
         public override Stream OpenEntry(ArcEntry a)
         {
-            // SharpCompress가 AES 인증에서 실패하는 ZIP 항목도 ExtractEach는 스트림으로 다시 읽어 낸다
-            if (arc.Type == ArchiveType.Zip && a.Encrypted)
+            // 암호 걸린 항목은 ExtractEach로 읽는다: 읽는 중에야 드러나는 틀린 암호도 PasswordException이 되고,
+            // SharpCompress가 AES 인증에서 실패하는 ZIP 항목은 스트림으로 다시 읽힌다
+            if (a.Encrypted)
             {
                 var ms = new MemoryStream();
                 ExtractEach(x => x == a, (x, s) => s.CopyTo(ms), CancellationToken.None);

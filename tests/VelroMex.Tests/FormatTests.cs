@@ -71,6 +71,8 @@ namespace VelroMex.Tests
             string xp = Path.Combine(Data.Dir, "xp.7z"), xh = Path.Combine(Data.Dir, "xh.7z");
             using (var arc = Arc.Open(xp, null, NameMode.Auto, null))
                 Assert.All(arc.Entries.Where(e => !e.IsDir), e => Assert.True(e.Encrypted));
+            using (var arc = Arc.Open(xp, "bad", NameMode.Auto, null))
+                Assert.True(Assert.Throws<PasswordException>(() => arc.OpenEntry(arc.Entries.Last())).Wrong);
             Assert.False(Assert.Throws<PasswordException>(() => Arc.Open(xh, null, NameMode.Auto, null)).Wrong);
             Assert.True(Assert.Throws<PasswordException>(() => Arc.Open(xh, "bad", NameMode.Auto, null)).Wrong);
             foreach (var file in new[] { xp, xh })
