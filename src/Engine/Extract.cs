@@ -211,8 +211,7 @@ namespace VelroMex.Engine
                     arc.ExtractEach(e => wantSet.Contains(e) && !done.Contains(e) && !stop, (e, src) =>
                     {
                     job.Cancel.ThrowIfCancellationRequested();
-                    // The entry is marked done before writing; the password handler below unmarks
-                    // the one that was in progress.
+                    // The entry is marked done before writing; a failure while writing unmarks it.
                     done.Add(e);
                     p.Current = e.Path;
                     if (job.Progress != null) job.Progress(p);
@@ -270,9 +269,10 @@ namespace VelroMex.Engine
                     }
                     catch
                     {
-                        // Any failure removes the partial work file and rethrows, which either
-                        // ends the pass or leads to a retry.
+                        // Any failure removes the partial work file, unmarks the entry so a retry
+                        // writes it again, and rethrows, which either ends the pass or leads to a retry.
                         try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+                        done.Remove(e);
                         throw;
                     }
                     p.DoneFiles++;
@@ -283,18 +283,17 @@ namespace VelroMex.Engine
                 catch (PasswordException pe)
                 {
                     // 푸는 중 나온 암호 물음: 다시 열고, 이미 푼 항목은 건너뛰며 이어서 푼다
-                    string last = p.Current;
-                    // The entry being written when the password question came is unmarked unless
-                    // its target exists, so it is written again.
-                    if (last.Length > 0) done.RemoveWhere(x => x.Path == last && !File.Exists(Target(root, x.Path) ?? ""));
                     // A prompt that comes while a password was already set is shown as wrong.
                     password = job.AskPassword != null ? job.AskPassword(Path.GetFileName(job.Archive), pe.Wrong || !string.IsNullOrEmpty(password)) : null;
                     if (password == null) { res.Cancelled = true; break; }
                     arc.Dispose();
+                    arc = null;
                     // The reopened archive yields new entry objects, so done is rebuilt by
                     // matching Path.
                     var paths = new HashSet<string>(done.Select(x => x.Path));
-                    arc = Arc.Open(job.Archive, password, job.Names, null);
+                    // 다시 열지 못하면(머리까지 잠긴 압축 파일에 틀린 암호 등) 오류로 끝낸다
+                    try { arc = Arc.Open(job.Archive, password, job.Names, null); }
+                    catch (Exception ex) { res.Errors.Add(Friendly(ex)); break; }
                     chosen = Choose(arc, job.Selected);
                     want = chosen.Where(e => !e.IsDir).ToList();
                     wantSet = new HashSet<ArcEntry>(want);

@@ -84,6 +84,18 @@ namespace VelroMex.Tests
                 Assert.Equal(new[] { false, true }, asked);
                 Assert.Equal(Tree, Data.Crcs(dir));
             }
+            // 틀린 암호에 멈춘 덮어쓰기도 다시 푼다
+            string again = Data.Temp();
+            File.WriteAllText(Path.Combine(again, "a.txt"), "old");
+            var res2 = Extractor.Run(new ExtractJob { Archive = xp, Mode = DestMode.Fixed, FixedDir = again, Overwrite = OverwriteMode.Overwrite, Password = "bad", AskPassword = (n, w) => "1234" });
+            Assert.True(res2.Ok, string.Join("; ", res2.Errors));
+            Assert.Equal(Tree, Data.Crcs(again));
+            // 머리까지 잠긴 7Z의 데이터가 상하면 암호를 다시 묻고, 틀린 답으로 다시 열지 못하면 오류로 끝난다
+            string cut = Data.Copy(Data.Temp(), "xh.7z");
+            byte[] b = File.ReadAllBytes(cut);
+            b[40] ^= 0xFF;
+            File.WriteAllBytes(cut, b);
+            Assert.Equal(new[] { "암호가 틀렸습니다." }, Data.Extract(cut, Data.Temp(), null, "1234", "bad").Errors);
         }
 
         [Theory]
