@@ -269,8 +269,8 @@ namespace VelroMex.Engine
                     }
                     catch
                     {
-                        // Any failure removes the partial work file, unmarks the entry so a retry
-                        // writes it again, and rethrows, which either ends the pass or leads to a retry.
+                        // Any failure removes the partial work file, unmarks the entry so that a
+                        // retry writes it again, and rethrows, which ends the pass or leads to a retry.
                         try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                         done.Remove(e);
                         throw;
