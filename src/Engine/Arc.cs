@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SharpCompress.Archives;
 using SharpCompress.Archives.Rar;
@@ -129,8 +130,7 @@ namespace VelroMex.Engine
                 }
             };
             // An empty password is passed as null.
-            var opt = new ReaderOptions { Password = string.IsNullOrEmpty(password) ? null : password, ArchiveEncoding = enc, LookForHeader = false };
-            readerOptions = opt;
+            readerOptions = new ReaderOptions { Password = string.IsNullOrEmpty(password) ? null : password, ArchiveEncoding = enc, LookForHeader = false };
             try
             {
                 Parts = SplitParts.All(first);
@@ -139,7 +139,7 @@ namespace VelroMex.Engine
                     // Numbered parts (.001, .002 …) are joined into one stream and opened as a
                     // single archive.
                     concat = new ConcatStream(Parts, 0, 0);
-                    arc = ArchiveFactory.OpenArchive(concat, opt);
+                    arc = ArchiveFactory.OpenArchive(concat, readerOptions);
                 }
                 else if (Parts.Count > 1)
                 {
@@ -147,9 +147,9 @@ namespace VelroMex.Engine
                     // All lists .z01, .z02 … before the .zip. This moves the .zip to the front of
                     // the list given to the factory.
                     if (first.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) { list.Remove(first); list.Insert(0, first); }
-                    arc = ArchiveFactory.OpenArchive(list.Select(p => new FileInfo(p)).ToList(), opt);
+                    arc = ArchiveFactory.OpenArchive(list.Select(p => new FileInfo(p)).ToList(), readerOptions);
                 }
-                else arc = ArchiveFactory.OpenArchive(first, opt);
+                else arc = ArchiveFactory.OpenArchive(first, readerOptions);
                 Format = FormatName(arc.Type, first);
                 foreach (var e in arc.Entries)
                 {
@@ -176,7 +176,7 @@ namespace VelroMex.Engine
                 // The constructor throws here, so no instance reaches the caller. Streams already
                 // opened are released first.
                 Dispose();
-                if (ex is PasswordException || ex is System.OperationCanceledException) throw;
+                if (ex is PasswordException || ex is OperationCanceledException) throw;
                 // The bool says whether a password was supplied, so the message can tell "needed"
                 // from "wrong".
                 if (IsPasswordError(ex)) throw new PasswordException(!string.IsNullOrEmpty(password));
@@ -538,7 +538,7 @@ namespace VelroMex.Engine
         {
             var fs = new FileStream(Parts[0], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
             return Format == "BZ2" ? SharpCompress.Compressors.BZip2.BZip2Stream.Create(fs, SharpCompress.Compressors.CompressionMode.Decompress, true, false, false)
-                                   : (Stream)new SharpCompress.Compressors.Xz.XZStream(fs);
+                                   : new SharpCompress.Compressors.Xz.XZStream(fs);
         }
 
         public override void ExtractEach(Func<ArcEntry, bool> want, Action<ArcEntry, Stream> write, CancellationToken ct)
@@ -557,15 +557,15 @@ namespace VelroMex.Engine
         /// <summary>
         /// Exactly three digits are required, so "a.001" matches and "a.01" does not.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex Numbered =
-            new System.Text.RegularExpressions.Regex(@"^(.*)\.(\d{3})$");
-        private static readonly System.Text.RegularExpressions.Regex RarPart =
-            new System.Text.RegularExpressions.Regex(@"^(.*)\.part(\d+)\.rar$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static readonly System.Text.RegularExpressions.Regex ZipPart =
-            new System.Text.RegularExpressions.Regex(@"^(.*)\.z(\d\d)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static readonly System.Text.RegularExpressions.Regex AlzPart =
-            new System.Text.RegularExpressions.Regex(@"^(.*)\.([a-z])(\d\d)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        private static readonly Regex Numbered =
+            new Regex(@"^(.*)\.(\d{3})$");
+        private static readonly Regex RarPart =
+            new Regex(@"^(.*)\.part(\d+)\.rar$",
+                RegexOptions.IgnoreCase);
+        private static readonly Regex ZipPart =
+            new Regex(@"^(.*)\.z(\d\d)$", RegexOptions.IgnoreCase);
+        private static readonly Regex AlzPart =
+            new Regex(@"^(.*)\.([a-z])(\d\d)$", RegexOptions.IgnoreCase);
 
         public static bool IsNumbered(string path) { return Numbered.IsMatch(path); }
 
