@@ -663,8 +663,8 @@ namespace VelroMex.Engine
             if (m.Success) return m.Groups[1].Value;
             string low = name.ToLowerInvariant();
             // Longer suffixes come first so ".tar.gz" is stripped before ".gz" can match.
-            foreach (string tar in new[] { ".tar.gz", ".tar.bz2", ".tar.xz", ".tgz", ".tbz2", ".tbz", ".txz", ".zip", ".7z", ".rar", ".alz", ".tar", ".gz", ".bz2", ".xz" })
-                if (low.EndsWith(tar) && name.Length > tar.Length) return name.Substring(0, name.Length - tar.Length);
+            foreach (string ext in new[] { ".tar.gz", ".tar.bz2", ".tar.xz", ".tgz", ".tbz2", ".tbz", ".txz", ".zip", ".7z", ".rar", ".alz", ".tar", ".gz", ".bz2", ".xz" })
+                if (low.EndsWith(ext) && name.Length > ext.Length) return name.Substring(0, name.Length - ext.Length);
             int dot = name.LastIndexOf('.');
             return dot > 0 ? name.Substring(0, dot) : name;
         }
