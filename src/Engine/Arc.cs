@@ -672,7 +672,7 @@ namespace VelroMex.Engine
 
     internal enum ZipLevel { Fast, Normal, Small }
 
-    // 0이 AES-256 (Compressor.Run이 Method == 0을 본다)
+    // 기본값(0)이 AES-256
     internal enum PwMethod { Aes256 = 0, ZipCrypto = 1 }
 
     /// <summary>압축 작업(공용 엔진) 입력.</summary>

@@ -190,9 +190,9 @@ namespace VelroMex.Engine
                         }
                         else
                         {
-                            // Only Method 0 asks for AES-256. With other methods AESKeySize stays
+                            // Only Aes256 asks for AES-256. With other methods AESKeySize stays
                             // 0, and the password gives the library's traditional ZIP encryption.
-                            if (encrypt && job.Method == 0) entry.AESKeySize = 256;
+                            if (encrypt && job.Method == PwMethod.Aes256) entry.AESKeySize = 256;
                             entry.Size = it.Size;
                             try
                             {
