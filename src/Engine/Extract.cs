@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using VelroMex.Engine;
 
 namespace VelroMex.Engine
 {
@@ -156,7 +155,7 @@ namespace VelroMex.Engine
                 {
                     // asked is true after the first prompt, so every later prompt is shown as a
                     // wrong password.
-                    password = job.AskPassword != null ? job.AskPassword(Path.GetFileName(job.Archive), pe.Wrong | asked) : null;
+                    password = job.AskPassword != null ? job.AskPassword(Path.GetFileName(job.Archive), pe.Wrong || asked) : null;
                     asked = true;
                     if (password == null) { res.Cancelled = true; return res; }
                     continue;
@@ -189,9 +188,9 @@ namespace VelroMex.Engine
                 {
                     // Folder entries pointing outside the root are dropped silently; files in that
                     // case are reported below.
-                    var _t = Target(root, d.Path);
-                    if (_t != null)
-                        try { Directory.CreateDirectory(_t); }
+                    var dir = Target(root, d.Path);
+                    if (dir != null)
+                        try { Directory.CreateDirectory(dir); }
                         catch (Exception ex) { res.Errors.Add(d.Path + ": " + ex.Message); }
                 }
 
