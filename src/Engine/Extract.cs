@@ -203,109 +203,109 @@ namespace VelroMex.Engine
 
                 while (true)
                 {
-                try
-                {
-                    // Only wanted files not yet done are visited. stop halts the pass after an
-                    // overwrite prompt is cancelled, and the loop then ends normally.
-                    arc.ExtractEach(e => wantSet.Contains(e) && !done.Contains(e) && !stop, (e, src) =>
-                    {
-                    job.Cancel.ThrowIfCancellationRequested();
-                    // The entry is marked done before writing; a failure while writing unmarks it.
-                    done.Add(e);
-                    p.Current = e.Path;
-                    if (job.Progress != null) job.Progress(p);
-
-                    string target = Target(root, e.Path);
-                    if (target == null)
-                    {
-                        res.Errors.Add(e.Path + ": 풀 곳 밖을 가리키는 이름이라 건너뜀");
-                        return;
-                    }
-                    if (File.Exists(target) || Directory.Exists(target))
-                    {
-                        OverwriteMode m = policy;
-                        if (m == OverwriteMode.Ask)
-                        {
-                            OverwriteAnswer a = job.AskOverwrite != null ? job.AskOverwrite(target) : null;
-                            // No callback, or a null answer, means Skip.
-                            if (a == null) a = new OverwriteAnswer { Mode = OverwriteMode.Skip };
-                            if (a.Cancel) { stop = true; res.Cancelled = true; return; }
-                            m = a.Mode;
-                            if (a.ForAll) policy = a.Mode;
-                        }
-                        // A skipped file still advances progress, so the totals add up.
-                        if (m == OverwriteMode.Skip) { res.Skipped++; p.DoneFiles++; p.DoneBytes += e.Size; return; }
-                        if (m == OverwriteMode.Rename) target = UniqueFile(target);
-                        else if (Directory.Exists(target)) { res.Errors.Add(e.Path + ": 같은 이름의 폴더가 있어 건너뜀"); return; }
-                    }
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    // 받는 곳에 바로 쓰지 않는다 — 중간에 멈춰도 덜 쓴 파일이 남지 않게
-                    string tmp = target + ".izpart";
                     try
                     {
-                        long got = 0;
-                        using (var outFs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
+                        // Only wanted files not yet done are visited. stop halts the pass after an
+                        // overwrite prompt is cancelled, and the loop then ends normally.
+                        arc.ExtractEach(e => wantSet.Contains(e) && !done.Contains(e) && !stop, (e, src) =>
                         {
-                            var buf = new byte[1 << 16];
-                            int k;
-                            while ((k = src.Read(buf, 0, buf.Length)) > 0)
+                            job.Cancel.ThrowIfCancellationRequested();
+                            // The entry is marked done before writing; a failure while writing unmarks it.
+                            done.Add(e);
+                            p.Current = e.Path;
+                            if (job.Progress != null) job.Progress(p);
+
+                            string target = Target(root, e.Path);
+                            if (target == null)
                             {
-                                job.Cancel.ThrowIfCancellationRequested();
-                                outFs.Write(buf, 0, k);
-                                p.DoneBytes += k;
-                                got += k;
+                                res.Errors.Add(e.Path + ": 풀 곳 밖을 가리키는 이름이라 건너뜀");
+                                return;
                             }
-                        }
-                        // 잘린 압축 파일은 라이브러리가 말없이 덜 내줄 수 있다. GZ의 크기는 2^32로 나눈 나머지다.
-                        if (e.Size > 0 && got != e.Size && (got & 0xFFFFFFFFL) != e.Size)
-                            throw new InvalidDataException("압축 파일이 손상되었습니다.");
-                        // File.Move won't overwrite, so the existing file is removed only after
-                        // the new copy is complete.
-                        if (File.Exists(target)) File.Delete(target);
-                        File.Move(tmp, target);
-                        if (e.Time.HasValue) try { File.SetLastWriteTime(target, e.Time.Value); } catch { }
-                        res.Files++;
+                            if (File.Exists(target) || Directory.Exists(target))
+                            {
+                                OverwriteMode m = policy;
+                                if (m == OverwriteMode.Ask)
+                                {
+                                    OverwriteAnswer a = job.AskOverwrite != null ? job.AskOverwrite(target) : null;
+                                    // No callback, or a null answer, means Skip.
+                                    if (a == null) a = new OverwriteAnswer { Mode = OverwriteMode.Skip };
+                                    if (a.Cancel) { stop = true; res.Cancelled = true; return; }
+                                    m = a.Mode;
+                                    if (a.ForAll) policy = a.Mode;
+                                }
+                                // A skipped file still advances progress, so the totals add up.
+                                if (m == OverwriteMode.Skip) { res.Skipped++; p.DoneFiles++; p.DoneBytes += e.Size; return; }
+                                if (m == OverwriteMode.Rename) target = UniqueFile(target);
+                                else if (Directory.Exists(target)) { res.Errors.Add(e.Path + ": 같은 이름의 폴더가 있어 건너뜀"); return; }
+                            }
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            // 받는 곳에 바로 쓰지 않는다 — 중간에 멈춰도 덜 쓴 파일이 남지 않게
+                            string tmp = target + ".izpart";
+                            try
+                            {
+                                long got = 0;
+                                using (var outFs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
+                                {
+                                    var buf = new byte[1 << 16];
+                                    int k;
+                                    while ((k = src.Read(buf, 0, buf.Length)) > 0)
+                                    {
+                                        job.Cancel.ThrowIfCancellationRequested();
+                                        outFs.Write(buf, 0, k);
+                                        p.DoneBytes += k;
+                                        got += k;
+                                    }
+                                }
+                                // 잘린 압축 파일은 라이브러리가 말없이 덜 내줄 수 있다. GZ의 크기는 2^32로 나눈 나머지다.
+                                if (e.Size > 0 && got != e.Size && (got & 0xFFFFFFFFL) != e.Size)
+                                    throw new InvalidDataException("압축 파일이 손상되었습니다.");
+                                // File.Move won't overwrite, so the existing file is removed only after
+                                // the new copy is complete.
+                                if (File.Exists(target)) File.Delete(target);
+                                File.Move(tmp, target);
+                                if (e.Time.HasValue) try { File.SetLastWriteTime(target, e.Time.Value); } catch { }
+                                res.Files++;
+                            }
+                            catch
+                            {
+                                // Any failure removes the partial work file, unmarks the entry so that a
+                                // retry writes it again, and rethrows, which ends the pass or leads to a retry.
+                                try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+                                done.Remove(e);
+                                throw;
+                            }
+                            p.DoneFiles++;
+                            if (job.Progress != null) job.Progress(p);
+                        }, job.Cancel);
+                        break;
                     }
-                    catch
+                    catch (PasswordException pe)
                     {
-                        // Any failure removes the partial work file, unmarks the entry so that a
-                        // retry writes it again, and rethrows, which ends the pass or leads to a retry.
-                        try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
-                        done.Remove(e);
-                        throw;
+                        // 푸는 중 나온 암호 물음: 다시 열고, 이미 푼 항목은 건너뛰며 이어서 푼다
+                        // A prompt that comes while a password was already set is shown as wrong.
+                        password = job.AskPassword != null ? job.AskPassword(Path.GetFileName(job.Archive), pe.Wrong || !string.IsNullOrEmpty(password)) : null;
+                        if (password == null) { res.Cancelled = true; break; }
+                        arc.Dispose();
+                        arc = null;
+                        // The reopened archive yields new entry objects, so done is rebuilt by
+                        // matching Path.
+                        var paths = new HashSet<string>(done.Select(x => x.Path));
+                        // 다시 열지 못하면(머리까지 잠긴 압축 파일에 틀린 암호 등) 오류로 끝낸다
+                        try { arc = Arc.Open(job.Archive, password, job.Names, null); }
+                        catch (Exception ex) { res.Errors.Add(Friendly(ex)); break; }
+                        chosen = Choose(arc, job.Selected);
+                        want = chosen.Where(e => !e.IsDir).ToList();
+                        wantSet = new HashSet<ArcEntry>(want);
+                        done = new HashSet<ArcEntry>(want.Where(x => paths.Contains(x.Path)));
                     }
-                    p.DoneFiles++;
-                    if (job.Progress != null) job.Progress(p);
-                    }, job.Cancel);
-                    break;
-                }
-                catch (PasswordException pe)
-                {
-                    // 푸는 중 나온 암호 물음: 다시 열고, 이미 푼 항목은 건너뛰며 이어서 푼다
-                    // A prompt that comes while a password was already set is shown as wrong.
-                    password = job.AskPassword != null ? job.AskPassword(Path.GetFileName(job.Archive), pe.Wrong || !string.IsNullOrEmpty(password)) : null;
-                    if (password == null) { res.Cancelled = true; break; }
-                    arc.Dispose();
-                    arc = null;
-                    // The reopened archive yields new entry objects, so done is rebuilt by
-                    // matching Path.
-                    var paths = new HashSet<string>(done.Select(x => x.Path));
-                    // 다시 열지 못하면(머리까지 잠긴 압축 파일에 틀린 암호 등) 오류로 끝낸다
-                    try { arc = Arc.Open(job.Archive, password, job.Names, null); }
-                    catch (Exception ex) { res.Errors.Add(Friendly(ex)); break; }
-                    chosen = Choose(arc, job.Selected);
-                    want = chosen.Where(e => !e.IsDir).ToList();
-                    wantSet = new HashSet<ArcEntry>(want);
-                    done = new HashSet<ArcEntry>(want.Where(x => paths.Contains(x.Path)));
-                }
-                catch (OperationCanceledException) { res.Cancelled = true; break; }
-                catch (Exception ex)
-                {
-                    // Any other failure ends the run, prefixed with the path of the entry being
-                    // handled.
-                    res.Errors.Add((p.Current.Length > 0 ? p.Current + ": " : "") + Friendly(ex));
-                    break;
-                }
+                    catch (OperationCanceledException) { res.Cancelled = true; break; }
+                    catch (Exception ex)
+                    {
+                        // Any other failure ends the run, prefixed with the path of the entry being
+                        // handled.
+                        res.Errors.Add((p.Current.Length > 0 ? p.Current + ": " : "") + Friendly(ex));
+                        break;
+                    }
                 }
                 res.Password = password;
             }
