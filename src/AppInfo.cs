@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Drawing;
 using System.Reflection;
 using System.Net.Http;
@@ -96,7 +97,7 @@ namespace VelroMex
                     var bytes = ms.ToArray();
                     // Rewrites the cached icon only when it is missing or its bytes differ from
                     // the resource, so repeated calls leave an unchanged file untouched.
-                    if (!File.Exists(path) || !System.Linq.Enumerable.SequenceEqual(File.ReadAllBytes(path), bytes))
+                    if (!File.Exists(path) || !File.ReadAllBytes(path).SequenceEqual(bytes))
                         File.WriteAllBytes(path, bytes);
                 }
                 return path;
