@@ -72,6 +72,18 @@ namespace VelroMex.Engine
             }
             return false;
         }
+
+        // 항목 하나를 ExtractEach로 읽어 메모리에 담는다
+        protected Stream ReadWhole(ArcEntry a)
+        {
+            // The whole entry is buffered in memory, and the archive is scanned to the end to find
+            // it.
+            var ms = new MemoryStream();
+            ExtractEach(x => x == a, (x, s) => s.CopyTo(ms), CancellationToken.None);
+            // The position is rewound so the caller reads from the first byte.
+            ms.Position = 0;
+            return ms;
+        }
     }
 
     internal sealed class ArcEntry
@@ -325,13 +337,7 @@ namespace VelroMex.Engine
         {
             // 암호 걸린 항목은 ExtractEach로 읽는다: 읽는 중에야 드러나는 틀린 암호도 PasswordException이 되고,
             // SharpCompress가 AES 인증에서 실패하는 ZIP 항목은 스트림으로 다시 읽힌다
-            if (a.Encrypted)
-            {
-                var ms = new MemoryStream();
-                ExtractEach(x => x == a, (x, s) => s.CopyTo(ms), CancellationToken.None);
-                ms.Position = 0;
-                return ms;
-            }
+            if (a.Encrypted) return ReadWhole(a);
             foreach (var kv in map)
                 if (kv.Value == a)
                     try { return kv.Key.OpenEntryStream(); }
@@ -488,16 +494,7 @@ namespace VelroMex.Engine
                 }
         }
 
-        public override Stream OpenEntry(ArcEntry a)
-        {
-            // The whole entry is buffered in memory, and the archive is scanned to the end to find
-            // it.
-            var ms = new MemoryStream();
-            ExtractEach(x => x == a, (x, s) => s.CopyTo(ms), CancellationToken.None);
-            // The position is rewound so the caller reads from the first byte.
-            ms.Position = 0;
-            return ms;
-        }
+        public override Stream OpenEntry(ArcEntry a) { return ReadWhole(a); }
 
         public override void Dispose() { }
     }
