@@ -436,10 +436,14 @@ namespace VelroMex.Engine
                 }
             };
             opt = new ReaderOptions { ArchiveEncoding = enc, LookForHeader = false, LeaveStreamOpen = true };
+            string low = first.ToLowerInvariant();
+            // Anything not ending in a bzip2 or xz extension is labelled "TAR.GZ".
+            Format = low.EndsWith(".bz2") || low.EndsWith(".tbz") || low.EndsWith(".tbz2") ? "TAR.BZ2"
+                   : low.EndsWith(".xz") || low.EndsWith(".txz") ? "TAR.XZ" : "TAR.GZ";
             try
             {
                 using (var fs = new FileStream(first, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
-                using (var unpacked = Unpack(first, fs))
+                using (var unpacked = Unpack(fs))
                 {
                     using (var reader = ReaderFactory.OpenReader(unpacked, opt))
                         while (reader.MoveToNextEntry())
@@ -461,21 +465,16 @@ namespace VelroMex.Engine
             // A stream that yields no named entries is treated as unreadable.
             if (Entries.Count == 0)
                 throw new InvalidDataException("압축 파일을 열 수 없습니다. 지원하지 않는 형식이거나 손상되었습니다.");
-            string low = first.ToLowerInvariant();
-            // Anything not ending in a bzip2 or xz extension is labelled "TAR.GZ".
-            Format = low.EndsWith(".bz2") || low.EndsWith(".tbz") || low.EndsWith(".tbz2") ? "TAR.BZ2"
-                   : low.EndsWith(".xz") || low.EndsWith(".txz") ? "TAR.XZ" : "TAR.GZ";
             if (worst == NameKind.Cp949) NameFix = "CP949";
             FinishEntries();
         }
 
-        // 압축 층만 푸는 스트림: bzip2, xz, 나머지는 gzip
-        private static Stream Unpack(string path, Stream fs)
+        // 압축 층만 푸는 스트림: Format에 따라 bzip2, xz, 나머지는 gzip
+        private Stream Unpack(Stream fs)
         {
-            string low = path.ToLowerInvariant();
-            if (low.EndsWith(".bz2") || low.EndsWith(".tbz") || low.EndsWith(".tbz2"))
+            if (Format == "TAR.BZ2")
                 return SharpCompress.Compressors.BZip2.BZip2Stream.Create(fs, SharpCompress.Compressors.CompressionMode.Decompress, true, true);
-            if (low.EndsWith(".xz") || low.EndsWith(".txz")) return new SharpCompress.Compressors.Xz.XZStream(fs);
+            if (Format == "TAR.XZ") return new SharpCompress.Compressors.Xz.XZStream(fs);
             return new SharpCompress.Compressors.Deflate.GZipStream(fs, SharpCompress.Compressors.CompressionMode.Decompress);
         }
 
